@@ -14,7 +14,7 @@ namespace LannoDor
 /// <summary>Crew Clip Reel. While the ship is in orbit the host plays the day's clips for everyone and
 /// the other clients follow along. The host steps, pauses and ends the reel; other viewers vote to skip,
 /// with half the connected crew needed. Anyone can hide the reel locally or save a crewmate's clip.</summary>
-internal static class ClipReel
+internal static partial class ClipReel
 {
     const float GatherAfterOrbitSolo = 1.2f;
     const float GatherAfterOrbit = 2.2f;

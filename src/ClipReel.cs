@@ -24,7 +24,7 @@ namespace LannoDor
     /// Every member is static, so there is one copy of this state per game session. The host fields
     /// and the local overlay fields live side by side and can both be set on the host's machine.
     /// </summary>
-    internal static class ClipReel
+    internal static partial class ClipReel
     {
         /// <summary>
         /// Together with _hostDay, this identifies which round and day the host state belongs to.

@@ -19,7 +19,7 @@ namespace LannoDor;
 /// Everyone: that list is parsed into entries; OwnFile and Crew resolve an entry to the
 /// local clip or to the clip a crewmate sent.
 /// </summary>
-static class DayClips
+static partial class DayClips
 {
     internal static int HostedCount => Hosted.Count;
 

@@ -19,7 +19,7 @@ using Unity.Netcode;
 namespace LannoDor
 {
     // Host keeps clips per moon day and broadcasts the list; clients share their best moments of that day.
-    internal static class DayClips
+    internal static partial class DayClips
     {
         private const float ShareWait = 60f, ShareStagger = 0.5f;
 

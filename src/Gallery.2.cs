@@ -14,7 +14,7 @@ namespace LannoDor;
 // Full-screen menu on the shared Ui (hardware cursor; scroll areas with a viewport mask).
 // CLIPS grid with tags; YOUR CLIP controls (DELETE→CONFIRM, SHARE WITH CREW, COPY GIF PATH).
 // CREW clips open with SAVE CLIP.
-internal static class Gallery
+internal static partial class Gallery
 {
     private const float WinW = 1520f, WinH = 920f, Pad = 28f;
     private const float SettingRow = 62f;

@@ -24,7 +24,7 @@ namespace LannoDor
     // Clips library: saved clips, crew shares, the host's server archive and settings.
     // Click a clip for a fullscreen, audio-synced viewer with moon + day + clock.
     // The gallery key opens/closes it; [F] on any viewed clip launches the widescreen player.
-    internal static class Gallery
+    internal static partial class Gallery
     {
         /// <summary>
         /// The window is 1760 by 990 with a 26-unit margin. The body made in EnsureBuilt gets the
