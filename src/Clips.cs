@@ -147,6 +147,7 @@ namespace LannoDor
 
             // Unscaled time keeps the 0.1 s spacing steady whatever the time scale is.
             float now = Time.unscaledTime;
+            TickSurvivals(now);
             bool alive = !local.isPlayerDead && local.isPlayerControlled;
             // The ring is fed while the player is alive; open clips' tails are fed as they come due.
             bool captureRing = alive && now >= _nextAt;
@@ -281,7 +282,49 @@ namespace LannoDor
         /// Copies the ring oldest-first, then either opens a tail for Tick to feed or appends one
         /// immediate readback of the current picture before saving.
         /// </summary>
-        internal static void Keep(ClipRecord info, float tailSeconds = 0f, bool deathTail = false)
+        /// <summary>
+        /// A clip that is kept only if the player lives until Deadline. Its sheet is written like any
+        /// other, but its record joins the store only through Photo.CommitSurvival, so Tidy clears
+        /// the files of a cancelled one.
+        /// </summary>
+        internal sealed class SurvivalGate
+        {
+            internal ClipRecord Info;
+            internal string Category;
+            internal float StartedAt, Deadline;
+            internal bool Cancelled, PhotoReady;
+            internal Texture2D Still;
+        }
+
+        private static readonly List<SurvivalGate> Gates = new List<SurvivalGate>();
+
+        internal static void TrackSurvival(SurvivalGate gate) => Gates.Add(gate);
+
+        internal static void CancelAllSurvivals(string reason)
+        {
+            foreach (var gate in Gates)
+            {
+                gate.Cancelled = true;
+                if (gate.Still != null) UnityEngine.Object.Destroy(gate.Still);
+                Plugin.Log.LogInfo($"Clips: dropped pending {gate.Category ?? "clip"} ({reason})");
+            }
+            Gates.Clear();
+        }
+
+        // Commits each gate whose deadline has passed with its still in hand.
+        private static void TickSurvivals(float now)
+        {
+            for (int i = Gates.Count - 1; i >= 0; i--)
+            {
+                var gate = Gates[i];
+                if (gate.Cancelled) { Gates.RemoveAt(i); continue; }
+                if (now < gate.Deadline || !gate.PhotoReady) continue;
+                Gates.RemoveAt(i);
+                Photo.CommitSurvival(gate.Still, gate.Info);
+            }
+        }
+
+        internal static void Keep(ClipRecord info, float tailSeconds = 0f, bool deathTail = false, SurvivalGate gate = null)
         {
             if (!Settings.Enabled.Value || info == null) return;
             float now = Time.unscaledTime;
@@ -338,6 +381,9 @@ namespace LannoDor
             string folder = Folder;
             bool saveGif = Settings.SaveGif.Value;
             bool bigGif = Settings.BigGif.Value;
+            bool wav = Settings.ExportWav.Value;
+            // The sound of the same stretch of time, taken now, while it is the newest in the ring.
+            byte[] audio = ClipAudio.Capture(frames.Count / (float)Fps);
 
             ThreadPool.QueueUserWorkItem(_ =>
             {
@@ -370,6 +416,7 @@ namespace LannoDor
                     Directory.CreateDirectory(folder);
                     File.WriteAllBytes(Path.Combine(folder, stamp + ".jpg"), jpg);
                     if (gif != null && gif.Length > 0) File.WriteAllBytes(Path.Combine(folder, stamp + ".gif"), gif);
+                    ClipAudio.SaveBeside(folder, stamp, audio, wav);
                     // The record is filled in through Done, so Saved runs on the main thread
                     // during Tick.
                     Done.Enqueue(() => Saved(info, stamp, count, jpg.Length, gif?.Length ?? 0));
@@ -399,8 +446,8 @@ namespace LannoDor
         }
 
         // A crewmate's screen, already assembled into a sheet: saved like the player's own,
-        // with a GIF unpacked from it when GIFs are wanted.
-        internal static void SaveCrewSheet(ClipRecord info, Texture2D sheet, int frames, int columns, int fps)
+        // with a GIF unpacked from it when GIFs are wanted, and the crewmate's sound beside it.
+        internal static void SaveCrewSheet(ClipRecord info, Texture2D sheet, int frames, int columns, int fps, byte[] audioBytes = null)
         {
             if (info == null || sheet == null || frames < 2 || columns < 1) return;
             try
@@ -410,6 +457,7 @@ namespace LannoDor
                 string folder = Folder;
                 Directory.CreateDirectory(folder);
                 File.WriteAllBytes(Path.Combine(folder, stamp + ".jpg"), jpg);
+                ClipAudio.SaveBeside(folder, stamp, audioBytes, Settings.ExportWav.Value);
                 info.Clip = stamp + ".jpg";
                 info.Frames = frames;
                 info.Columns = columns;
@@ -470,6 +518,9 @@ namespace LannoDor
         internal static bool Has(ClipRecord clip)
             => clip != null && !string.IsNullOrEmpty(clip.Clip) && clip.Frames > 1;
 
+        internal static bool HasAudio(ClipRecord clip)
+            => Has(clip) && File.Exists(Path.Combine(Folder, Path.ChangeExtension(clip.Clip, ".bca")));
+
         internal static string GifPath(ClipRecord clip)
         {
             if (!Has(clip) || string.IsNullOrEmpty(clip.Gif)) return null;
@@ -502,6 +553,9 @@ namespace LannoDor
             if (clip == null) return;
             DeleteFile(clip.Clip);
             DeleteFile(clip.Gif);
+            if (string.IsNullOrEmpty(clip.Clip)) return;
+            DeleteFile(Path.ChangeExtension(clip.Clip, ".bca"));
+            DeleteFile(Path.ChangeExtension(clip.Clip, ".wav"));
         }
 
         /// <summary>
@@ -529,7 +583,7 @@ namespace LannoDor
                 var keep = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var clip in clips)
                 {
-                    if (!string.IsNullOrEmpty(clip.Clip)) keep.Add(clip.Clip);
+                    if (!string.IsNullOrEmpty(clip.Clip)) { keep.Add(clip.Clip); keep.Add(Path.ChangeExtension(clip.Clip, ".bca")); keep.Add(Path.ChangeExtension(clip.Clip, ".wav")); }
                     if (!string.IsNullOrEmpty(clip.Gif)) keep.Add(clip.Gif);
                 }
                 foreach (var file in new DirectoryInfo(Folder).GetFiles())
@@ -575,117 +629,21 @@ namespace LannoDor
 
         // Plays a clip's sheet in a RawImage. Returns false if it can't (no file, or a
         // one-frame clip, which is a picture and should just be shown as one).
-        internal static bool Play(RawImage picture, ClipRecord clip, bool loop = true)
-            => Has(clip) && Play(picture, Sheet(clip), clip.Frames, clip.Columns, clip.Fps, loop);
+        internal static bool Play(RawImage picture, ClipRecord clip, bool loop = true, bool audio = false)
+            => Has(clip) && Play(picture, Sheet(clip), clip.Frames, clip.Columns, clip.Fps, loop, audio ? ClipAudio.ReadFileBytes(clip) : null);
 
         /// <summary>
         /// Reuses one ClipPlayer per RawImage, so playing a new clip replaces the previous one.
         /// Rows are derived from frames and columns, and fps is kept between 1 and 30.
         /// </summary>
-        internal static bool Play(RawImage picture, Texture2D sheet, int frames, int columns, int fps, bool loop = true)
+        internal static bool Play(RawImage picture, Texture2D sheet, int frames, int columns, int fps, bool loop = true, byte[] audioBytes = null)
         {
             if (picture == null || sheet == null || frames < 2 || columns < 1) return false;
             picture.texture = sheet;
             picture.enabled = true;
             var player = picture.GetComponent<ClipPlayer>() ?? picture.gameObject.AddComponent<ClipPlayer>();
-            player.Set(picture, frames, columns, Mathf.Max(1, (frames + columns - 1) / columns), Mathf.Clamp(fps, 1, Ring), loop);
+            player.Set(picture, frames, columns, Mathf.Max(1, (frames + columns - 1) / columns), Mathf.Clamp(fps, 1, Ring), loop, audioBytes);
             return true;
-        }
-    }
-
-    /// <summary>
-    /// Shows one cell of a frame sheet at a time by moving the RawImage's uvRect, timed from
-    /// unscaled time since Set.
-    /// </summary>
-    internal sealed class ClipPlayer : MonoBehaviour
-    {
-        private RawImage _picture;
-        private bool _loop = true;
-        private int _frames, _columns, _rows, _shown = -1;
-        private float _fps, _start, _elapsed;
-        internal bool Paused;
-        internal float PlaySeconds => _frames > 1 && _fps > 0 ? _frames / _fps : 0f;
-        /// <summary>
-        /// For example, 36 frames at 10 fps gives PlaySeconds 3.6 and a looping Duration of 4.8
-        /// with the hold.
-        /// </summary>
-        internal float Duration => _frames > 1 && _fps > 0 ? _frames / _fps + Clips.Hold : 0f;
-        // Where the clip stands right now, 0-1.
-        internal float Progress
-        {
-            get
-            {
-                float now = Paused ? _elapsed : Time.unscaledTime - _start;
-                if (!_loop)
-                {
-                    float play = PlaySeconds;
-                    return play <= 0.01f ? 1f : Mathf.Clamp01(now / play);
-                }
-                float dur = Duration;
-                return dur <= 0.01f ? 0f : Mathf.Repeat(now, dur) / dur;
-            }
-        }
-
-        internal void Set(RawImage picture, int frames, int columns, int rows, int fps, bool loop = true)
-        {
-            _picture = picture;
-            _frames = frames;
-            _columns = columns;
-            _rows = rows;
-            _fps = fps;
-            _loop = loop;
-            Paused = false;
-            _elapsed = 0f;
-            _start = Time.unscaledTime;
-            _shown = -1;
-            Update();
-        }
-
-        /// <summary>
-        /// Stores the elapsed time on pause and shifts _start on resume, so playback continues from
-        /// the same point.
-        /// </summary>
-        internal void SetPaused(bool paused)
-        {
-            if (Paused == paused) return;
-            if (paused) _elapsed = Time.unscaledTime - _start;
-            else _start = Time.unscaledTime - _elapsed;
-            Paused = paused;
-        }
-
-        /// <summary>
-        /// Restarts the clock from _elapsed and forces the next Update to redraw.
-        /// </summary>
-        private void OnEnable()
-        {
-            _start = Time.unscaledTime - _elapsed;
-            _shown = -1;
-        }
-
-        private void Update()
-        {
-            if (_picture == null || _frames < 2) return;
-            float now = Paused ? _elapsed : Time.unscaledTime - _start;
-            int shown;
-            if (_loop)
-            {
-                // frameSeconds is the hold measured in frames: 1.2 * 10 = 12. With 36 frames the
-                // cycle is 48 steps, and at 4.0 s step 40 is capped to 35, the last frame held.
-                float frameSeconds = Clips.Hold * _fps;
-                int length = _frames + Mathf.RoundToInt(frameSeconds);
-                shown = Mathf.Min((int)(Mathf.Max(0f, now) * _fps) % length, _frames - 1);
-            }
-            else
-            {
-                // The clip's own last frame is where it stops.
-                shown = Mathf.Clamp((int)(Mathf.Max(0f, now) * _fps), 0, _frames - 1);
-            }
-            if (shown == _shown) return;
-            _shown = shown;
-            float w = 1f / _columns, h = 1f / _rows;
-            // Sheet rows count from the top, while v runs bottom-up. For example, frame 9 with 8
-            // columns and 3 rows gives x = 1/8, y = 1 - 2/3 = 1/3, and height 1/3.
-            _picture.uvRect = new Rect((shown % _columns) * w, 1f - (shown / _columns + 1) * h, w, h);
         }
     }
 }

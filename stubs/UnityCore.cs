@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's core object model (Object, GameObject, Component, MonoBehaviour, Transform),
-// the frame loop that the example host drives, Time, Cursor, Screen and the scene manager.
+// the frame loop that the example host drives (with its block of sound), Time, Cursor, Screen and the scene manager.
 // Not the engine: only what LannoDor calls, behaving plainly.
 using System;
 using System.Collections.Generic;
@@ -146,6 +146,7 @@ namespace UnityEngine
         /// <summary>One frame of the player loop.</summary>
         public static void RunFrame()
         {
+            AudioListener.RunFrame(Time.unscaledDeltaTime);
             foreach (var mb in Live.ToArray()) if (!mb.destroyed && mb.isActiveAndEnabled) mb.Call("Update");
             foreach (var mb in Live.ToArray()) if (!mb.destroyed && mb.isActiveAndEnabled) mb.Call("LateUpdate");
         }
@@ -176,6 +177,9 @@ namespace UnityEngine
         public void SetAsLastSibling() { if (_parent == null) return; _parent.Children.Remove(this); _parent.Children.Add(this); }
         public void SetAsFirstSibling() { if (_parent == null) return; _parent.Children.Remove(this); _parent.Children.Insert(0, this); }
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t._parent) if (t == p) return true; return false; }
+        public Vector3 TransformPoint(Vector3 p) => position + rotation * p;
+        public Vector3 InverseTransformPoint(Vector3 p) => Quaternion.Inverse(rotation) * (p - position);
+        public void Rotate(float x, float y, float z) => rotation = rotation * Quaternion.Euler(x, y, z);
         public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
         public Transform Find(string n) => Children.FirstOrDefault(c => c.gameObject.name == n);
         public System.Collections.IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
@@ -190,7 +194,16 @@ namespace UnityEngine
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
         public Vector2 offsetMin { get; set; }
         public Vector2 offsetMax { get; set; }
-        public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
+        /// <summary>The size is sizeDelta plus the anchors' share of the parent's size, as in a layout pass.</summary>
+        public Rect rect
+        {
+            get
+            {
+                Vector2 parentSize = parent is RectTransform p ? new Vector2(p.rect.width, p.rect.height) : new Vector2(Screen.width, Screen.height);
+                float w = sizeDelta.x + (anchorMax.x - anchorMin.x) * parentSize.x, h = sizeDelta.y + (anchorMax.y - anchorMin.y) * parentSize.y;
+                return new Rect(-w * pivot.x, -h * pivot.y, w, h);
+            }
+        }
     }
 
     public static class Time
@@ -220,6 +233,26 @@ namespace UnityEngine
     public static class GUIUtility
     {
         public static string systemCopyBuffer { get; set; } = "";
+    }
+
+    public static class Application
+    {
+        /// <summary>Where the game keeps its save data; the example host points it at a folder of its own.</summary>
+        public static string persistentDataPath { get; set; } = System.IO.Path.Combine(AppContext.BaseDirectory, "save");
+    }
+
+    /// <summary>Hands on to System.Text.Json over public fields, as JsonUtility serializes them.</summary>
+    public static class JsonUtility
+    {
+        static readonly System.Text.Json.JsonSerializerOptions Options = new System.Text.Json.JsonSerializerOptions { IncludeFields = true };
+        public static string ToJson(object obj) => obj == null ? "" : System.Text.Json.JsonSerializer.Serialize(obj, obj.GetType(), Options);
+        public static string ToJson(object obj, bool prettyPrint) =>
+            obj == null ? "" : System.Text.Json.JsonSerializer.Serialize(obj, obj.GetType(), new System.Text.Json.JsonSerializerOptions(Options) { WriteIndented = prettyPrint });
+        public static T FromJson<T>(string json)
+        {
+            try { return System.Text.Json.JsonSerializer.Deserialize<T>(json, Options); }
+            catch (System.Text.Json.JsonException e) { throw new ArgumentException("JSON parse error: " + e.Message, e); }
+        }
     }
 
     public static class Debug

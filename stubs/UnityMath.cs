@@ -145,6 +145,7 @@ namespace UnityEngine
         public static float Exp(float v) => MathF.Exp(v);
         public static float Pow(float a, float b) => MathF.Pow(a, b);
         public static float Sqrt(float v) => MathF.Sqrt(v);
+        public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);

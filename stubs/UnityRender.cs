@@ -3,6 +3,7 @@
 // StbImageWriteSharp and StbImageSharp, renderers and a physics scene that holds no colliders.
 using System;
 using System.IO;
+using System.Linq;
 using Unity.Collections;
 using UnityEngine.Experimental.Rendering;
 using UnityEngine.Rendering;
@@ -58,7 +59,7 @@ namespace UnityEngine
                     Array.Copy(src.Pixels, (sy * src.width + sx) * 4, Pixels, (dy * width + dx) * 4, 4);
                 }
         }
-        public void Apply(bool updateMipmaps = true) { }
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
         public bool Reinitialize(int w, int h) { Resize(w, h); return true; }
     }
 
@@ -160,7 +161,15 @@ namespace UnityEngine
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
-    public class Collider : Component { }
+    public class Collider : Component
+    {
+        public Rigidbody attachedRigidbody => GetComponent<Rigidbody>();
+    }
+
+    public class Rigidbody : Component
+    {
+        public Vector3 position => transform.position;
+    }
 
     public struct RaycastHit
     {
@@ -176,7 +185,10 @@ namespace UnityEngine
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction q) => false;
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction q)
         { hit = default; return false; }
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction q) => new Collider[0];
+        /// <summary>Every live collider whose object stands within the radius; the stand-in has no shapes.</summary>
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction q) =>
+            GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.Components).OfType<Collider>()
+                .Where(c => (c.transform.position - position).sqrMagnitude <= radius * radius).ToArray();
     }
 
     public class Renderer : Component

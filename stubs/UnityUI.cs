@@ -107,6 +107,8 @@ namespace UnityEngine.EventSystems
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
     public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
+    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
+    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
 }
 
 namespace TMPro
@@ -115,8 +117,11 @@ namespace TMPro
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
     [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, UpperCase = 16 }
 
+    public class TMP_FontAsset : UnityEngine.Object { }
+
     public class TMP_Text : UnityEngine.UI.MaskableGraphic
     {
+        public TMP_FontAsset font { get; set; }
         public string text { get; set; } = "";
         public float fontSize { get; set; } = 36f;
         public TextAlignmentOptions alignment { get; set; }
@@ -149,5 +154,19 @@ namespace UnityEngine
         /// <summary>All visible label texts, in hierarchy order.</summary>
         public static List<string> Labels() =>
             GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.Components).OfType<TMPro.TMP_Text>().Select(t => t.text).ToList();
+    }
+}
+
+namespace UnityEngine
+{
+    public static class RectTransformUtility
+    {
+        /// <summary>The stand-in has no layout pass, so a screen point is taken as already local to the
+        /// rectangle, measured from its pivot.</summary>
+        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
+        {
+            localPoint = screenPoint;
+            return rect != null;
+        }
     }
 }
