@@ -79,10 +79,12 @@ namespace BepInEx.Logging
     public sealed class ManualLogSource
     {
         public string SourceName { get; }
+        /// <summary>Put before every line, so the example host can tell its crew members' logs apart.</summary>
+        public static string Prefix = "";
         public ManualLogSource(string name) { SourceName = name; }
-        public void LogInfo(object data) => Console.WriteLine($"[Info   :{SourceName}] {data}");
-        public void LogWarning(object data) => Console.WriteLine($"[Warning:{SourceName}] {data}");
-        public void LogError(object data) => Console.WriteLine($"[Error  :{SourceName}] {data}");
+        public void LogInfo(object data) => Console.WriteLine($"{Prefix}[Info   :{SourceName}] {data}");
+        public void LogWarning(object data) => Console.WriteLine($"{Prefix}[Warning:{SourceName}] {data}");
+        public void LogError(object data) => Console.WriteLine($"{Prefix}[Error  :{SourceName}] {data}");
     }
 }
 

@@ -25,6 +25,8 @@ namespace UnityEngine
         }
         public static void DestroyImmediate(Object obj) => Destroy(obj);
         public static void DontDestroyOnLoad(Object obj) { }
+        public static T[] FindObjectsOfType<T>() where T : Object =>
+            GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.Components).OfType<T>().ToArray();
         public static T FindObjectOfType<T>() where T : Object =>
             GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.Components).OfType<T>().FirstOrDefault();
 
