@@ -32,8 +32,19 @@ namespace Host
         {
             public Context(string name) : base(name) { }
 
-            protected override Assembly Load(AssemblyName name) =>
-                Array.IndexOf(Own, name.Name) >= 0 ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;
+            protected override Assembly Load(AssemblyName name)
+            {
+                if (Array.IndexOf(Own, name.Name) < 0) return null;
+                string path = Path.Combine(AppContext.BaseDirectory, name.Name + ".dll");
+                if (name.Name != "LannoDor") return LoadFromAssemblyPath(path);
+                // Harmony finds patch methods by module id, so each member's copy of the plug-in gets
+                // an id of its own, as it would have on its own machine.
+                byte[] image = File.ReadAllBytes(path);
+                byte[] id = Assembly.LoadFile(path).ManifestModule.ModuleVersionId.ToByteArray();
+                int at = image.AsSpan().IndexOf(id);
+                Guid.NewGuid().ToByteArray().CopyTo(image, at);
+                return LoadFromStream(new MemoryStream(image), File.OpenRead(Path.ChangeExtension(path, ".pdb")));
+            }
         }
     }
 }
