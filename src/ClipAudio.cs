@@ -3,7 +3,7 @@
  * what the player hears in a ring, and, with RecordMic, the mic tap that RegisterMicHook patches
  * into the voice chat's capture keeps the player's own voice in a second ring. Capture mixes the
  * two down to the lobby's AudioQuality rate and packs them as 4-bit IMA-ADPCM in a .bca file:
- *   "BCA1", sample rate (int), sample count (int), first predictor (short), first step index
+ *   "BCAD", sample rate (int), sample count (int), first predictor (short), first step index
  *   (byte), channels (byte), then two samples per byte, low nibble first.
  * SaveBeside writes it next to a clip's sheet, with a .wav copy when ExportWav is on. Playback
  * decodes such bytes onto one hidden AudioSource; each PlayBytes hands back a token, and Stop with
@@ -182,7 +182,7 @@ namespace LannoDor
         private static byte[] Encode(short[] pcm, int rate)
         {
             var bytes = new byte[HeaderBytes + (pcm.Length + 1) / 2];
-            "BCA1"u8.CopyTo(bytes);
+            "BCAD"u8.CopyTo(bytes);
             BitConverter.GetBytes(rate).CopyTo(bytes, 4);
             BitConverter.GetBytes(pcm.Length).CopyTo(bytes, 8);
             int predictor = pcm.Length > 0 ? pcm[0] : 0, index = 0;

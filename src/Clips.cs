@@ -442,6 +442,7 @@ namespace LannoDor
             Plugin.Log.LogInfo($"Clips: saved {stamp}, {frames} frames, sheet {jpg / 1024} KB{(gif > 0 ? $", GIF {gif / 1024} KB" : "")} ({info.Why})");
             // Only writes the store when this record is already listed in it.
             if (Store.Data.Clips.Contains(info)) Store.Save();
+            ServerArchive.QueueLocalClip(info);
             Gallery.Refresh();
         }
 
