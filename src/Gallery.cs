@@ -348,6 +348,9 @@ namespace LannoDor
                 if (IsOpen) Close();
                 else if (!local.inTerminalMenu && !local.isTypingChat) Open();
             }
+            // The manual clip key saves a HIGHLIGHT clip of the last few seconds, on a moon or the ship.
+            Key mk = Settings.ManualClipKey.Value;
+            if (mk != Key.None && kb[mk].wasPressedThisFrame && !local.inTerminalMenu && !local.isTypingChat) Photo.Take(local, "HIGHLIGHT");
         }
 
         // ---------- open / close ----------
