@@ -150,7 +150,7 @@ namespace UnityEngine
         /// <summary>Every live button whose label text contains the given text (for the example host's clicks).</summary>
         public static List<UI.Button> ButtonsLabelled(string label) =>
             GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.Components).OfType<UI.Button>()
-                .Where(b => (b.GetComponentInChildren<TMPro.TMP_Text>()?.text ?? "").IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+                .Where(b => b.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => (t.text ?? "").IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0)).ToList();
         /// <summary>All visible label texts, in hierarchy order.</summary>
         public static List<string> Labels() =>
             GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.Components).OfType<TMPro.TMP_Text>().Select(t => t.text).ToList();

@@ -147,7 +147,8 @@ namespace Host
                     _me.Revive();
                     return null;
                 case "click":
-                    var button = UiQuery.ButtonsLabelled(arg).LastOrDefault();
+                    // A button labelled exactly so goes before one whose label only contains the text.
+                    var button = UiQuery.ButtonsLabelled(arg).OrderBy(b => b.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.text == arg)).LastOrDefault();
                     if (button == null) return "no button labelled " + arg;
                     button.OnPointerClick(new PointerEventData());
                     return null;
