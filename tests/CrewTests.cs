@@ -1,0 +1,66 @@
+using System.IO;
+using Xunit;
+
+namespace LannoDor.Tests
+{
+    public class CrewTests
+    {
+        [Fact]
+        public void The_reel_plays_on_every_peer_skips_on_a_crew_vote_and_closes()
+        {
+            using var crew = new Crew();
+            crew.Run("join", "wait 1", "land", "crew land", "wait 2", "key F7", "crew key F7", "wait 4", "orbit", "crew orbit", "wait 6");
+            Assert.Contains("ClipReel: host started Day 1 reel (2 clip(s))", crew.Log);
+            Assert.Contains("CLIP 1 / 2 | SYNCED WITH CREW  ·  HOST CONTROLS", crew.Screen());
+            Assert.Contains("CLIP 1 / 2 | WATCHING TOGETHER  ·  SYNCED WITH HOST", crew.Screen("crew "));
+
+            crew.Run("crew key Space", "wait 1");
+            Assert.Contains("CLIP 2 / 2", crew.Screen());
+            Assert.Contains("CLIP 2 / 2", crew.Screen("crew "));
+
+            crew.Run("click END", "wait 1");
+            Assert.Contains("ClipReel: host ended reel", crew.Log);
+            Assert.DoesNotContain("CLIP 2 / 2", crew.Screen("crew "));
+        }
+
+        [Fact]
+        public void The_hosts_lobby_settings_reach_a_joining_client()
+        {
+            string root = Directory.CreateTempSubdirectory("lannodor").FullName;
+            Directory.CreateDirectory(Path.Combine(root, "BepInEx/config"));
+            File.WriteAllText(Path.Combine(root, "BepInEx/config/lannodor.cfg"), "[Clips - Host & Reel]\nServer archive capacity = 77\n");
+            using var crew = new Crew(root);
+            crew.Run("join", "wait 2", "crew key F8", "wait 1", "crew click HOST SETTINGS (LOBBY)", "wait 1");
+            Assert.Contains("| 77 |", crew.Screen("crew "));
+        }
+    
+        [Fact]
+        public void A_manual_share_is_relayed_by_the_host_and_its_session_copy_is_cleared_at_the_title_screen()
+        {
+            using var crew = new Crew();
+            Directory.CreateDirectory(Path.Combine(crew.Root, "crew/BepInEx/config"));
+            File.WriteAllText(Path.Combine(crew.Root, "crew/BepInEx/config/lannodor.cfg"), "[Clips - Playback]\nShare day clips = false\n");
+            crew.Run("join", "wait 1", "crew land", "wait 2", "crew key F7", "wait 3", "crew key F8", "wait 1", "crew click HIGHLIGHT", "wait 1", "crew click SHARE WITH CREW", "wait 2");
+            Assert.Contains("Share: Employee 2 shared binary clip", crew.Log);
+            Assert.Single(crew.Files("clips/_session", "*.sheet.jpg"));
+            crew.Run("key F8", "wait 1");
+            string s = crew.Screen(); Assert.True(s.Contains("SHARED BY YOUR CREW (SESSION)"), s);
+
+            crew.Run("unload", "wait 1");
+            Assert.Empty(crew.Files("clips/_session", "*"));
+        }
+    
+        [Fact]
+        public void The_day_list_holds_each_players_best_clips_up_to_the_hosts_quota()
+        {
+            string root = Directory.CreateTempSubdirectory("lannodor").FullName;
+            Directory.CreateDirectory(Path.Combine(root, "BepInEx/config"));
+            File.WriteAllText(Path.Combine(root, "BepInEx/config/lannodor.cfg"), "[Clips - Host & Reel]\nMax clips per player = 1\n");
+            using var crew = new Crew(root);
+            crew.Run("join", "wait 1", "land", "crew land", "wait 2", "crew key F7", "wait 2", "crew kill", "wait 3", "orbit", "crew orbit", "wait 6");
+            Assert.Contains("(KILLED THUMPER)", crew.Log);
+            Assert.Contains("ClipReel: host started Day 1 reel (1 clip(s))", crew.Log);
+            Assert.Contains("CLIP 1 / 1", crew.Screen("crew "));
+        }
+    }
+}
