@@ -27,5 +27,19 @@ namespace LannoDor.Tests
             Assert.Single(crew.Files("clips", "2*.jpg"));
             Assert.Single(crew.Files("clips", "2*.bca"));
         }
+    
+        [Fact]
+        public void A_client_streams_an_archived_clip_and_saves_it_and_the_host_deletes_it()
+        {
+            using var crew = new Crew();
+            crew.Run("join", "wait 1", "land", "wait 2", "key F7", "wait 3", "orbit", "crew orbit", "wait 5", "key Escape", "crew key Escape", "wait 1");
+            crew.Run("crew key F8", "wait 1", "crew click SERVER ARCHIVE (1)", "wait 2", "crew click HIGHLIGHT", "wait 2", "crew click SAVE TO MY PC", "wait 2");
+            Assert.Single(crew.Files("clips", "2*.jpg", "crew"));
+            Assert.Single(crew.Files("clips", "2*.bca", "crew"));
+
+            crew.Run("key F8", "wait 1", "click SERVER ARCHIVE (1)", "wait 1", "click HIGHLIGHT", "wait 1", "click DELETE FROM SERVER", "wait 1", "click CONFIRM DELETE", "wait 2");
+            Assert.Empty(crew.Files("server", "*.sheet.jpg"));
+            Assert.Contains("SERVER ARCHIVE (0)", crew.Screen("crew "));
+        }
     }
 }

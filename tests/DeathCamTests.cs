@@ -1,0 +1,28 @@
+using System.IO;
+using Xunit;
+
+namespace LannoDor.Tests
+{
+    public class DeathCamTests
+    {
+        [Fact]
+        public void A_death_is_held_in_first_person_and_clipped_with_its_cause()
+        {
+            using var crew = new Crew();
+            crew.Run("land", "wait 2", "die Blast", "wait 3");
+            Assert.Contains("DeathCam: holding FirstPerson", crew.Log);
+            Assert.Contains("(BLAST)", crew.Log);
+        }
+
+        [Fact]
+        public void The_vanilla_mode_leaves_the_camera_to_the_game()
+        {
+            string root = Directory.CreateTempSubdirectory("lannodor").FullName;
+            Directory.CreateDirectory(Path.Combine(root, "BepInEx/config"));
+            File.WriteAllText(Path.Combine(root, "BepInEx/config/lannodor.cfg"), "[Death Camera]\nDeath camera = Vanilla\n");
+            using var crew = new Crew(root);
+            crew.Run("land", "wait 2", "die Blast", "wait 3");
+            Assert.DoesNotContain("DeathCam: holding", crew.Log);
+        }
+    }
+}
