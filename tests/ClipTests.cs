@@ -7,18 +7,10 @@ namespace LannoDor.Tests
 {
     public class ClipTests
     {
-        private static Crew WithConfig(string cfg)
-        {
-            string root = Directory.CreateTempSubdirectory("lannodor").FullName;
-            Directory.CreateDirectory(Path.Combine(root, "BepInEx/config"));
-            File.WriteAllText(Path.Combine(root, "BepInEx/config/lannodor.cfg"), cfg);
-            return new Crew(root);
-        }
-
         [Fact]
         public void Each_moment_saves_a_sheet_audio_and_a_gif_of_the_clips_frames()
         {
-            using var crew = WithConfig("[Clips - Saving]\nSave GIF files = true\n");
+            using var crew = Crew.WithConfig("[Clips - Saving]\nSave GIF files = true\n");
             crew.Run("land", "wait 2", "kill", "wait 5", "mine", "wait 5", "apparatus", "wait 5", "fall", "wait 5",
                      "hit 45", "wait 5", "crewdie", "wait 5", "orbit", "wait 4");
             string[] whys = { "KILLED THUMPER", "MINE BLAST", "PULLED APPARATUS", "BAD LANDING", "CLOSE CALL (15 HP)", "SAW EMPLOYEE 2 DIE", "SOLE SURVIVOR" };
@@ -48,7 +40,7 @@ namespace LannoDor.Tests
         [Fact]
         public void Old_clips_are_trimmed_to_the_clips_kept()
         {
-            using var crew = WithConfig("[Clips - Saving]\nClips kept = 10\n");
+            using var crew = Crew.WithConfig("[Clips - Saving]\nClips kept = 10\n");
             for (int i = 0; i < 11; i++) crew.Run("land", "key F7", "wait 1");
             crew.Run("wait 2", "key F8", "wait 1");
             Assert.Contains("MY CLIPS (10)", crew.Screen());

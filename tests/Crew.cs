@@ -24,6 +24,15 @@ namespace LannoDor.Tests
             _session = new Session(Root);
         }
 
+        /// <summary>A crew whose host starts with this .cfg text.</summary>
+        public static Crew WithConfig(string cfg)
+        {
+            string root = Directory.CreateTempSubdirectory("lannodor").FullName;
+            Directory.CreateDirectory(Path.Combine(root, "BepInEx/config"));
+            File.WriteAllText(Path.Combine(root, "BepInEx/config/lannodor.cfg"), cfg);
+            return new Crew(root);
+        }
+
         /// <summary>Everything logged since this crew started.</summary>
         public string Log => Out.ToString().Substring(_logStart);
 

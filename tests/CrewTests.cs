@@ -26,10 +26,7 @@ namespace LannoDor.Tests
         [Fact]
         public void The_hosts_lobby_settings_reach_a_joining_client()
         {
-            string root = Directory.CreateTempSubdirectory("lannodor").FullName;
-            Directory.CreateDirectory(Path.Combine(root, "BepInEx/config"));
-            File.WriteAllText(Path.Combine(root, "BepInEx/config/lannodor.cfg"), "[Clips - Host & Reel]\nServer archive capacity = 77\n");
-            using var crew = new Crew(root);
+            using var crew = Crew.WithConfig("[Clips - Host & Reel]\nServer archive capacity = 77\n");
             crew.Run("join", "wait 2", "crew key F8", "wait 1", "crew click HOST SETTINGS (LOBBY)", "wait 1");
             Assert.Contains("| 77 |", crew.Screen("crew "));
         }
@@ -53,10 +50,7 @@ namespace LannoDor.Tests
         [Fact]
         public void The_day_list_holds_each_players_best_clips_up_to_the_hosts_quota()
         {
-            string root = Directory.CreateTempSubdirectory("lannodor").FullName;
-            Directory.CreateDirectory(Path.Combine(root, "BepInEx/config"));
-            File.WriteAllText(Path.Combine(root, "BepInEx/config/lannodor.cfg"), "[Clips - Host & Reel]\nMax clips per player = 1\n");
-            using var crew = new Crew(root);
+            using var crew = Crew.WithConfig("[Clips - Host & Reel]\nMax clips per player = 1\n");
             crew.Run("join", "wait 1", "land", "crew land", "wait 2", "crew key F7", "wait 2", "crew kill", "wait 3", "orbit", "crew orbit", "wait 6");
             Assert.Contains("(KILLED THUMPER)", crew.Log);
             Assert.Contains("ClipReel: host started Day 1 reel (1 clip(s))", crew.Log);

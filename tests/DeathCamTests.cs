@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 namespace LannoDor.Tests
@@ -17,10 +16,7 @@ namespace LannoDor.Tests
         [Fact]
         public void The_vanilla_mode_leaves_the_camera_to_the_game()
         {
-            string root = Directory.CreateTempSubdirectory("lannodor").FullName;
-            Directory.CreateDirectory(Path.Combine(root, "BepInEx/config"));
-            File.WriteAllText(Path.Combine(root, "BepInEx/config/lannodor.cfg"), "[Death Camera]\nDeath camera = Vanilla\n");
-            using var crew = new Crew(root);
+            using var crew = Crew.WithConfig("[Death Camera]\nDeath camera = Vanilla\n");
             crew.Run("land", "wait 2", "die Blast", "wait 3");
             Assert.DoesNotContain("DeathCam: holding", crew.Log);
         }
