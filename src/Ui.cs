@@ -82,7 +82,7 @@ namespace LannoDor
             return image;
         }
 
-        internal static TextMeshProUGUI Label(Transform parent, string text, float size, Color color, TextAlignmentOptions align, bool wrap, bool bold)
+        internal static TextMeshProUGUI Label(Transform parent, string text, float size, Color color, TextAlignmentOptions align = TextAlignmentOptions.TopLeft, bool wrap = false, bool bold = false)
         {
             TextMeshProUGUI label = Empty(parent, "Label").gameObject.AddComponent<TextMeshProUGUI>();
             if (_font != null) label.font = _font;
@@ -167,7 +167,7 @@ namespace LannoDor
         internal Color Normal, Hover, FrameNormal, FrameHover;
         internal bool Enabled = true;
 
-        internal void Apply(bool hovered)
+        internal void Apply(bool hovered = false)
         {
             bool lit = hovered && Enabled;
             Color fill = lit ? Hover : Normal;
