@@ -24,12 +24,12 @@ namespace LannoDor.Tests
             _session = new Session(Root);
         }
 
-        /// <summary>A crew whose host starts with this .cfg text.</summary>
-        public static Crew WithConfig(string cfg)
+        /// <summary>A crew whose host (or, with who "crew", whose joining member) starts with this .cfg text.</summary>
+        public static Crew WithConfig(string cfg, string who = "")
         {
             string root = Directory.CreateTempSubdirectory("lannodor").FullName;
-            Directory.CreateDirectory(Path.Combine(root, "BepInEx/config"));
-            File.WriteAllText(Path.Combine(root, "BepInEx/config/lannodor.cfg"), cfg);
+            Directory.CreateDirectory(Path.Combine(root, who, "BepInEx/config"));
+            File.WriteAllText(Path.Combine(root, who, "BepInEx/config/lannodor.cfg"), cfg);
             return new Crew(root);
         }
 

@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 namespace LannoDor.Tests
@@ -34,14 +33,12 @@ namespace LannoDor.Tests
         [Fact]
         public void A_manual_share_is_relayed_by_the_host_and_its_session_copy_is_cleared_at_the_title_screen()
         {
-            using var crew = new Crew();
-            Directory.CreateDirectory(Path.Combine(crew.Root, "crew/BepInEx/config"));
-            File.WriteAllText(Path.Combine(crew.Root, "crew/BepInEx/config/lannodor.cfg"), "[Clips - Playback]\nShare day clips = false\n");
+            using var crew = Crew.WithConfig("[Clips - Playback]\nShare day clips = false\n", "crew");
             crew.Run("join", "wait 1", "crew land", "wait 2", "crew key F7", "wait 3", "crew key F8", "wait 1", "crew click HIGHLIGHT", "wait 1", "crew click SHARE WITH CREW", "wait 2");
             Assert.Contains("Share: Employee 2 shared binary clip", crew.Log);
             Assert.Single(crew.Files("clips/_session", "*.sheet.jpg"));
             crew.Run("key F8", "wait 1");
-            string s = crew.Screen(); Assert.True(s.Contains("SHARED BY YOUR CREW (SESSION)"), s);
+            Assert.Contains("SHARED BY YOUR CREW (SESSION)", crew.Screen());
 
             crew.Run("unload", "wait 1");
             Assert.Empty(crew.Files("clips/_session", "*"));

@@ -14,7 +14,7 @@ namespace LannoDor.Tests
             foreach (string tab in new[] { "MY CLIPS (1)", "SERVER ARCHIVE (0)", "SETTINGS", "HOST SETTINGS" }) Assert.Contains(tab, grid);
 
             crew.Run("click HIGHLIGHT", "wait 1");
-            string s = crew.Screen(); Assert.True(s.Contains("AUDIO | SYNCED  ·  16 kHz"), s);
+            Assert.Contains("AUDIO | SYNCED  ·  16 kHz", crew.Screen());
             crew.Run("click PAUSE", "click SPEED 1x", "click M", "wait 1");
             string viewer = crew.Screen();
             Assert.Contains("| PLAY |", viewer);

@@ -43,7 +43,7 @@ namespace Host
                 byte[] id = Assembly.LoadFile(path).ManifestModule.ModuleVersionId.ToByteArray();
                 int at = image.AsSpan().IndexOf(id);
                 Guid.NewGuid().ToByteArray().CopyTo(image, at);
-                return LoadFromStream(new MemoryStream(image), File.OpenRead(Path.ChangeExtension(path, ".pdb")));
+                return LoadFromStream(new MemoryStream(image), new MemoryStream(File.ReadAllBytes(Path.ChangeExtension(path, ".pdb"))));
             }
         }
     }
