@@ -27,7 +27,7 @@ namespace LannoDor.Tests
             Assert.Single(crew.Files("clips", "2*.jpg"));
             Assert.Single(crew.Files("clips", "2*.bca"));
         }
-    
+
         [Fact]
         public void A_client_streams_an_archived_clip_and_saves_it_and_the_host_deletes_it()
         {

@@ -29,7 +29,7 @@ namespace LannoDor.Tests
             crew.Run("join", "wait 2", "crew key F8", "wait 1", "crew click HOST SETTINGS (LOBBY)", "wait 1");
             Assert.Contains("| 77 |", crew.Screen("crew "));
         }
-    
+
         [Fact]
         public void A_manual_share_is_relayed_by_the_host_and_its_session_copy_is_cleared_at_the_title_screen()
         {
@@ -43,7 +43,7 @@ namespace LannoDor.Tests
             crew.Run("unload", "wait 1");
             Assert.Empty(crew.Files("clips/_session", "*"));
         }
-    
+
         [Fact]
         public void The_day_list_holds_each_players_best_clips_up_to_the_hosts_quota()
         {
