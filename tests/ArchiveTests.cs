@@ -41,5 +41,18 @@ namespace LannoDor.Tests
             Assert.Empty(crew.Files("server", "*.sheet.jpg"));
             Assert.Contains("SERVER ARCHIVE (0)", crew.Screen("crew "));
         }
+
+        [Fact]
+        public void Live_uploads_on_the_moon_and_manual_only_uploads_nothing()
+        {
+            using (var live = Crew.WithConfig("[Clips - Host & Reel]\nAuto-upload timing = Live\n"))
+            {
+                live.Run("land", "wait 1", "key F7", "wait 4");
+                Assert.Single(live.Files("server", "*.sheet.jpg"));
+            }
+            using var manual = Crew.WithConfig("[Clips - Host & Reel]\nAuto-upload timing = ManualOnly\n");
+            manual.Run("land", "wait 1", "key F7", "wait 4", "orbit", "wait 4");
+            Assert.Empty(manual.Files("server", "*.sheet.jpg"));
+        }
     }
 }

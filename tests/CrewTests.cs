@@ -53,5 +53,13 @@ namespace LannoDor.Tests
             Assert.Contains("ClipReel: host started Day 1 reel (1 clip(s))", crew.Log);
             Assert.Contains("CLIP 1 / 1", crew.Screen("crew "));
         }
+
+        [Fact]
+        public void A_crew_members_clip_audio_takes_the_hosts_audio_quality()
+        {
+            using var crew = Crew.WithConfig("[Clips - Audio]\nAudio quality = Compact\n");
+            crew.Run("join", "wait 1", "crew land", "wait 2", "crew key F7", "wait 3", "crew key F8", "wait 1", "crew click HIGHLIGHT", "wait 1");
+            Assert.Contains("AUDIO | SYNCED  ·  11 kHz", crew.Screen("crew "));
+        }
     }
 }
