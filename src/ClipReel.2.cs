@@ -59,7 +59,7 @@ internal static partial class ClipReel
     static bool _active, _hidden, _waitingTerminal, _paused, _synced;
     static bool _votedSkip;
     static int _loadedIndex = -1, _index, _day, _skipVotes, _skipNeeded;
-    static float _clipStartedAt, _clipDuration = DefaultClipSeconds;
+    static float _clipStartedAt, _clipDuration = DefaultClipSeconds, _pausedAt;
     static bool _loadedSheet;
 
     /// <summary>ClipSaved packet: push the timers back so the last clip is never cut short.</summary>
@@ -574,6 +574,7 @@ internal static partial class ClipReel
         else if (!_synced)
         {
             _paused = !_paused;
+            if (_paused) _pausedAt = Time.unscaledTime; else _clipStartedAt += Time.unscaledTime - _pausedAt;
             ApplyPause();
             RebuildControls();
         }

@@ -326,6 +326,8 @@ namespace LannoDor
         /// </summary>
         private static float _clipStartedAt;
         private static float _clipDuration = DefaultClipSeconds;
+        /// <summary>When an unsynced replay was paused; resuming moves _clipStartedAt on by the pause.</summary>
+        private static float _pausedAt;
         /// <summary>
         /// _loadedIndex and _loadedSheet record what is on screen. Tick keeps calling RefreshClip
         /// while either one disagrees with the wanted clip.
@@ -483,9 +485,10 @@ namespace LannoDor
                     _clipStartedAt = Time.unscaledTime;
                     _loadedIndex = -1;
                     _loadedSheet = false;
-                    // If the overlay is visible, a step cuts any running intro short and loads the
-                    // new clip at once. If it is hidden, only the index and timer change.
-                    if (IsOpen) { _introActive = false; if (_tapeOverlay != null) _tapeOverlay.gameObject.SetActive(false); RefreshClip(); }
+                    // If the overlay shows the reel, a step cuts any running intro short and loads the
+                    // new clip at once. If it is hidden or shows a single clip, only the index and
+                    // timer change.
+                    if (IsOpen && !_singleMode) { _introActive = false; if (_tapeOverlay != null) _tapeOverlay.gameObject.SetActive(false); RefreshClip(); }
                     break;
                 case "votes":
                     // Tallies for an older clip index are ignored.
@@ -972,6 +975,7 @@ namespace LannoDor
             else if (!_synced)
             {
                 _paused = !_paused;
+                if (_paused) _pausedAt = Time.unscaledTime; else _clipStartedAt += Time.unscaledTime - _pausedAt;
                 ApplyPause();
                 RebuildControls();
             }

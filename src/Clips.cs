@@ -611,7 +611,7 @@ namespace LannoDor
                 Loaded[clip.Clip] = cached;
                 return cached;
             }
-            catch (Exception) { return null; }
+            catch (Exception) { if (cached != null) UnityEngine.Object.Destroy(cached); return null; }
         }
 
         /// <summary>

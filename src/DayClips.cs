@@ -57,6 +57,8 @@ namespace LannoDor
             // day 2.
             int clipDay = shared.Day > 0 ? shared.Day : (start.inShipPhase ? round : round + 1);
             if (clipDay <= 0) return false;
+            // A late clip from a day before the one already kept is dropped rather than clearing it.
+            if (start == _hostRound && clipDay < _hostDay) return false;
 
             HostFresh(start, clipDay);
             int slot = (int)by.playerClientId;

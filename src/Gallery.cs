@@ -51,7 +51,7 @@ namespace LannoDor
         /// Static, so the last tab shown is reopened the next time the window opens, because Open
         /// does not reset it.
         /// </summary>
-        private static Tab _tab = Tab.MyClips;
+        private static Tab _tab = Tab.MyClips, _drawnTab = Tab.MyClips;
 
         private enum RebindTarget { None, GalleryKey, ManualClipKey }
         /// <summary>
@@ -470,9 +470,11 @@ namespace LannoDor
         {
             if (_canvas == null) return;
 
-            // Preserve scroll offsets for Settings and Host Settings tabs
-            if (_tab == Tab.Settings && _settingsContent != null) _settingsScrollY = _settingsContent.anchoredPosition.y;
-            else if (_tab == Tab.HostSettings && _settingsContent != null) _hostScrollY = _settingsContent.anchoredPosition.y;
+            // Preserve scroll offsets for Settings and Host Settings tabs, under the tab that was
+            // drawn, since a tab click changes _tab first.
+            if (_drawnTab == Tab.Settings && _settingsContent != null) _settingsScrollY = _settingsContent.anchoredPosition.y;
+            else if (_drawnTab == Tab.HostSettings && _settingsContent != null) _hostScrollY = _settingsContent.anchoredPosition.y;
+            _drawnTab = _tab;
 
             // The references are dropped before the old widgets are destroyed so that Tick never
             // writes into objects pending destruction. The builders below set them again.

@@ -494,11 +494,13 @@ internal static class Photo
         try
         {
             // LoadImage replaces the 2x2 placeholder size with the image's real size. If decoding
-            // fails, the texture is destroyed and null is returned.
+            // fails, the texture is destroyed and null is returned. The file is read first, so a
+            // read that throws leaves no texture behind.
+            byte[] bytes = File.ReadAllBytes(path);
             Texture2D picture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
             picture.name = clip.File;
             picture.hideFlags = HideFlags.HideAndDontSave;
-            if (!ImageConversion.LoadImage(picture, File.ReadAllBytes(path)))
+            if (!ImageConversion.LoadImage(picture, bytes))
             {
                 UnityEngine.Object.Destroy(picture);
                 return null;

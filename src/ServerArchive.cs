@@ -117,7 +117,9 @@ namespace LannoDor
                 }
                 Plugin.Log.LogInfo($"ServerArchive: loaded {Entries.Count} persistent clip(s) for save '{slug}'");
             }
-            catch (Exception e) { Plugin.Log.LogWarning("ServerArchive: load failed: " + e.Message); }
+            // An empty folder makes the next call load again and keeps HostSaveIndex from writing
+            // an index that lacks the entries not read.
+            catch (Exception e) { _hostFolder = ""; Plugin.Log.LogWarning("ServerArchive: load failed: " + e.Message); }
         }
 
         /// <summary>
@@ -720,8 +722,9 @@ namespace LannoDor
                 {
                     try
                     {
+                        byte[] bytes = File.ReadAllBytes(f);
                         var t = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = "ArcThumb_" + e.Id, hideFlags = HideFlags.HideAndDontSave };
-                        if (ImageConversion.LoadImage(t, File.ReadAllBytes(f))) e.Thumb = t; else Object.Destroy(t);
+                        if (ImageConversion.LoadImage(t, bytes)) e.Thumb = t; else Object.Destroy(t);
                     }
                     catch { }
                 }
@@ -753,8 +756,9 @@ namespace LannoDor
                 {
                     try
                     {
+                        byte[] bytes = File.ReadAllBytes(s);
                         var t = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = "ArcSheet_" + e.Id, hideFlags = HideFlags.HideAndDontSave };
-                        if (ImageConversion.LoadImage(t, File.ReadAllBytes(s))) { e.Sheet = t; TrackSheetCache(e.Id); }
+                        if (ImageConversion.LoadImage(t, bytes)) { e.Sheet = t; TrackSheetCache(e.Id); }
                         else Object.Destroy(t);
                     }
                     catch { }

@@ -4,7 +4,8 @@
  * ranges, and then calls RefreshLocalHostConfig, which copies the host-related entries into a new
  * LobbyHostConfig. ActiveHost is later replaced either by that local snapshot or by a config
  * received from the host through ApplyRemoteHostConfig, and HasRemoteHostConfig tells which of the
- * two it holds. HostChanged rebuilds the local snapshot and, on the host, sends it to the lobby.
+ * two it holds. HostChanged rebuilds the local snapshot unless the host's is held and, on the
+ * host, sends it to the lobby.
  */
 using BepInEx.Configuration;
 using UnityEngine.InputSystem;
@@ -245,10 +246,9 @@ namespace LannoDor
         /// is the host.</summary>
         internal static void HostChanged()
         {
-            // Runs on every machine and clears HasRemoteHostConfig. On a client, this replaces the
-            // rules received from the host with local ones until the next ApplyRemoteHostConfig;
-            // only the host broadcasts.
-            RefreshLocalHostConfig();
+            // A client keeps the rules received from the host; otherwise the local rules are
+            // rebuilt. Only the host broadcasts.
+            if (!HasRemoteHostConfig) RefreshLocalHostConfig();
             if (Store.IsHost)
             {
                 Net.BroadcastHostConfig(ActiveHost);

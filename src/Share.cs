@@ -594,8 +594,9 @@ namespace LannoDor
             var out2 = SerializeBin(shared, jpg, clip, audio);
             Plugin.Log.LogInfo($"Share: {shared.Name} shared binary clip ({out2.Length / 1024} KB total{(clip != null ? $", {shared.Frames}f@{shared.Fps}fps" : "")}{(audio != null ? $", audio {audio.Length / 1024} KB" : "")})");
             Net.RelayShareBin(out2, sender);
-            // The host keeps crewmates' clips in its own list but never its own.
-            if (sender != NetworkManager.ServerClientId) ReceiveParsed(shared, jpg, clip, audio);
+            // The host keeps crewmates' clips in its own list but never its own, and only with its
+            // crew-clips setting on, like ReceiveBin.
+            if (sender != NetworkManager.ServerClientId && Settings.CrewClips.Value) ReceiveParsed(shared, jpg, clip, audio);
         }
 
         /// <summary>

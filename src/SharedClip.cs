@@ -244,10 +244,11 @@ namespace LannoDor
                 _picture = null;
             }
             UnloadSheet();
-            // Because the pending arrays are cleared as well, later reads of Picture and Sheet can
-            // only decode from ThumbPath and SheetPath.
+            // Because the pending arrays and audio are cleared as well, later reads of Picture, Sheet
+            // and AudioBytes can only decode from ThumbPath, SheetPath and AudioPath.
             PendingThumb = null;
             PendingSheet = null;
+            _audio = null;
         }
 
         internal int Slot = -1;

@@ -1,4 +1,6 @@
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace LannoDor.Tests
@@ -49,6 +51,11 @@ namespace LannoDor.Tests
             {
                 live.Run("land", "wait 1", "key F7", "wait 4");
                 Assert.Single(live.Files("server", "*.sheet.jpg"));
+                // An index that is locked at the start is read again, so the next upload keeps it.
+                string index = live.Files("server", "archive.json").Single();
+                using (File.Open(index, FileMode.Open, FileAccess.Read, FileShare.None)) { live.Restart(); live.Run("wait 0.1"); }
+                live.Run("land", "wait 1", "key F7", "wait 4");
+                Assert.Equal(2, Regex.Matches(File.ReadAllText(index), "\"Id\"").Count);
             }
             using var manual = Crew.WithConfig("[Clips - Host & Reel]\nAuto-upload timing = ManualOnly\n");
             manual.Run("land", "wait 1", "key F7", "wait 4", "orbit", "wait 4");

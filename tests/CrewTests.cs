@@ -23,6 +23,24 @@ namespace LannoDor.Tests
         }
 
         [Fact]
+        public void A_paused_replay_resumes_on_the_clip_it_was_paused_on()
+        {
+            using var crew = new Crew();
+            crew.Run("land", "wait 1", "key F7", "wait 3", "key F7", "wait 3", "orbit", "wait 8", "click END", "wait 1");
+            crew.Run("key F8", "wait 1", "click REPLAY TODAY'S REEL", "wait 2.5", "key Space", "wait 15", "key Space", "wait 0.2");
+            Assert.Contains("CLIP 1 / 2 | REPLAY MODE", crew.Screen());
+        }
+
+        [Fact]
+        public void A_host_step_leaves_a_crew_members_fullscreen_clip_in_place()
+        {
+            using var crew = new Crew();
+            crew.Run("join", "wait 1", "land", "crew land", "wait 6", "key F7", "crew key F7", "wait 4", "orbit", "crew orbit", "wait 6");
+            crew.Run("crew key Escape", "wait 1", "crew key F8", "wait 1", "crew click HIGHLIGHT", "wait 1", "crew click WATCH FULLSCREEN  [F]", "wait 1", "key A", "wait 1");
+            Assert.Contains("FULLSCREEN PLAYER", crew.Screen("crew "));
+        }
+
+        [Fact]
         public void The_hosts_lobby_settings_reach_a_joining_client()
         {
             using var crew = Crew.WithConfig("[Clips - Host & Reel]\nServer archive capacity = 77\n");
@@ -41,6 +59,15 @@ namespace LannoDor.Tests
             Assert.Contains("SHARED BY YOUR CREW (SESSION)", crew.Screen());
 
             crew.Run("unload", "wait 1");
+            Assert.Empty(crew.Files("clips/_session", "*"));
+        }
+
+        [Fact]
+        public void A_host_with_crew_clips_off_relays_a_clip_but_keeps_no_copy()
+        {
+            using var crew = Crew.WithConfig("[Clips - Playback]\nCrew clips = false\n");
+            crew.Run("join", "wait 1", "land", "crew land", "wait 2", "crew key F7", "wait 8");
+            Assert.Contains("Share: Employee 2 shared binary clip", crew.Log);
             Assert.Empty(crew.Files("clips/_session", "*"));
         }
 
