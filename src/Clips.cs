@@ -602,16 +602,18 @@ namespace LannoDor
             if (!File.Exists(path)) return null;
             try
             {
+                // The file is read first, so a read that throws leaves no texture behind.
+                byte[] bytes = File.ReadAllBytes(path);
                 var tx = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = clip.Clip, hideFlags = HideFlags.HideAndDontSave };
                 cached = tx;
                 // LoadImage resizes the 2 x 2 placeholder to the file's own size.
-                if (!UnityEngine.ImageConversion.LoadImage(cached, File.ReadAllBytes(path))) { UnityEngine.Object.Destroy(cached); return null; }
+                if (!UnityEngine.ImageConversion.LoadImage(cached, bytes)) { UnityEngine.Object.Destroy(cached); return null; }
                 Forget(clip.Clip);
                 while (Loaded.Count >= 6) Forget(Loaded.Keys.First());
                 Loaded[clip.Clip] = cached;
                 return cached;
             }
-            catch (Exception) { if (cached != null) UnityEngine.Object.Destroy(cached); return null; }
+            catch (Exception) { return null; }
         }
 
         /// <summary>
