@@ -574,7 +574,7 @@ internal static partial class ClipReel
         else if (!_synced)
         {
             _paused = !_paused;
-            if (_paused) _pausedAt = Time.unscaledTime; else _clipStartedAt += Time.unscaledTime - _pausedAt;
+            if (_paused) _pausedAt = Time.unscaledTime; else _clipStartedAt += Time.unscaledTime - Mathf.Max(_pausedAt, _clipStartedAt);
             ApplyPause();
             RebuildControls();
         }

@@ -326,7 +326,8 @@ namespace LannoDor
         /// </summary>
         private static float _clipStartedAt;
         private static float _clipDuration = DefaultClipSeconds;
-        /// <summary>When an unsynced replay was paused; resuming moves _clipStartedAt on by the pause.</summary>
+        /// <summary>When an unsynced replay was paused; resuming moves _clipStartedAt on by the pause, or
+        /// by the time since a clip was started during it.</summary>
         private static float _pausedAt;
         /// <summary>
         /// _loadedIndex and _loadedSheet record what is on screen. Tick keeps calling RefreshClip
@@ -975,7 +976,7 @@ namespace LannoDor
             else if (!_synced)
             {
                 _paused = !_paused;
-                if (_paused) _pausedAt = Time.unscaledTime; else _clipStartedAt += Time.unscaledTime - _pausedAt;
+                if (_paused) _pausedAt = Time.unscaledTime; else _clipStartedAt += Time.unscaledTime - Mathf.Max(_pausedAt, _clipStartedAt);
                 ApplyPause();
                 RebuildControls();
             }

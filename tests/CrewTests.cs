@@ -29,6 +29,10 @@ namespace LannoDor.Tests
             crew.Run("land", "wait 1", "key F7", "wait 3", "key F7", "wait 3", "orbit", "wait 8", "click END", "wait 1");
             crew.Run("key F8", "wait 1", "click REPLAY TODAY'S REEL", "wait 2.5", "key Space", "wait 15", "key Space", "wait 0.2");
             Assert.Contains("CLIP 1 / 2 | REPLAY MODE", crew.Screen());
+
+            // A clip stepped to while paused starts when the replay resumes, and ends on time.
+            crew.Run("key Space", "wait 15", "key D", "wait 0.2", "key Space", "wait 8");
+            Assert.DoesNotContain("REPLAY MODE", crew.Screen());
         }
 
         [Fact]
