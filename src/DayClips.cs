@@ -19,7 +19,19 @@ using Unity.Netcode;
 namespace LannoDor
 {
     // Host keeps clips per moon day and broadcasts the list; clients share their best moments of that day.
-    internal static partial class DayClips
+    /// <summary>
+    /// The crew's day: each player's clips from today's moon, shared once the ship is back.
+    ///
+    /// Everything is gated on the ship having landed on a moon during this round and then
+    /// returned to orbit (inShipPhase again).
+    ///
+    /// Host, when a player ships today's day clip: kept (capped per player and in total, no
+    /// duplicates), and a "slot,id,name,why,moon,clock" list goes to everyone.
+    ///
+    /// Everyone: that list is parsed into entries; OwnFile and Crew resolve an entry to the
+    /// local clip or to the clip a crewmate sent.
+    /// </summary>
+    internal static class DayClips
     {
         private const float ShareWait = 60f, ShareStagger = 0.5f;
 
