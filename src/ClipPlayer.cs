@@ -55,7 +55,7 @@ namespace LannoDor
         internal float Duration
         {
             // When looping, allow a small visible hold on the first frame before restarting.
-            get { return _frames > 1 && _fps > 0f ? _frames / _fps + 1.2f : 0f; }
+            get { return _frames > 1 && _fps > 0f ? _frames / _fps + Clips.Hold : 0f; }
         }
 
         internal float CurrentSeconds
@@ -130,8 +130,7 @@ namespace LannoDor
 
         internal void SeekNormalized(float norm)
         {
-            float play = PlaySeconds;
-            float sec = Mathf.Clamp01(norm) * play;
+            float sec = Mathf.Clamp01(norm) * PlaySeconds;
             _elapsed = sec;
             // A seek lands within PlaySeconds, which is always inside cycle 0 of Duration, so the
             // cycle counter is reset to 0 to match and the sound is not restarted on the next
@@ -199,7 +198,7 @@ namespace LannoDor
             int shown;
             if (_loop)
             {
-                int total = _frames + Mathf.RoundToInt(_fps * 1.2f);
+                int total = _frames + Mathf.RoundToInt(_fps * Clips.Hold);
                 // Frame indices past the last frame are clamped to it, so the pad shows the final
                 // frame. For example, with 30 frames at 10 fps the total is 42, and 3.5 s gives
                 // index 35, which becomes 29.

@@ -141,13 +141,13 @@ namespace LannoDor
             // The reel is held back while the firing cutscene runs or the new-quota display is up.
             if (round.firingPlayersCutsceneRunning) return;
             if (HUDManager.Instance != null && HUDManager.Instance.displayingNewQuota) return;
-            TimeOfDay qtod = TimeOfDay.Instance;
+            TimeOfDay timeOfDay = TimeOfDay.Instance;
             // Outside a challenge file, a met quota blocks the auto start. So does a deadline that
             // has passed while the quota is still short.
-            if (qtod != null && !round.isChallengeFile && qtod.profitQuota > 0
-                && qtod.quotaFulfilled >= qtod.profitQuota) return;
-            if (qtod != null && qtod.timeUntilDeadline <= 0f
-                && qtod.quotaFulfilled < qtod.profitQuota) return;
+            if (timeOfDay != null && !round.isChallengeFile && timeOfDay.profitQuota > 0
+                && timeOfDay.quotaFulfilled >= timeOfDay.profitQuota) return;
+            if (timeOfDay != null && timeOfDay.timeUntilDeadline <= 0f
+                && timeOfDay.quotaFulfilled < timeOfDay.profitQuota) return;
 
             // Example with delay 3 and crew present: probe = 3, quiet = 2.2, ceil = 8, hardCeil =
             // 20. With no crew: probe = max(0.8, 1.65) = 1.65, quiet = 0.8, ceil = max(4.5, 5.5) =
@@ -934,8 +934,7 @@ namespace LannoDor
 
         private static void Prev()
         {
-            List<DayClips.Entry> clips = DayClips.Clips;
-            if (clips.Count == 0) return;
+            if (DayClips.Clips.Count == 0) return;
             // On the first clip, Prev stays at index 0 and reloads it, which restarts the clip.
             int prev = Mathf.Max(0, _index - 1);
             if (_synced && Store.IsHost) HostShow(prev);
@@ -1477,9 +1476,9 @@ namespace LannoDor
             float rx = _controlsRow.sizeDelta.x;
             if (_singleMode)
             {
-                Ce("BACK [ESC]", 118f, ExitSingle);
-                Ce("REPLAY [R]", 108f, delegate { ClipPlayer pl = _video != null ? _video.GetComponent<ClipPlayer>() : null; if (pl != null) pl.Restart(); });
-                Ce((_paused ? "PLAY [SPC]" : "PAUSE [SPC]"), 124f, TogglePause);
+                RightButton("BACK [ESC]", 118f, ExitSingle);
+                RightButton("REPLAY [R]", 108f, delegate { ClipPlayer pl = _video != null ? _video.GetComponent<ClipPlayer>() : null; if (pl != null) pl.Restart(); });
+                RightButton((_paused ? "PLAY [SPC]" : "PAUSE [SPC]"), 124f, TogglePause);
                 if (_hints != null) _hints.text = "[SPACE] PAUSE  ·  [R] REPLAY  ·  [+ / -] VOL  ·  [M] MUTE  ·  [ESC] BACK";
                 return;
             }
@@ -1492,23 +1491,23 @@ namespace LannoDor
             {
                 // The synced host's END stops the reel for everyone. Otherwise the reel is closed
                 // locally.
-                Ce("END", 76f, delegate { if (_synced && Store.IsHost) HostEnd(); else CloseUI(true); });
-                Ce("SKIP >", 86f, Next);
+                RightButton("END", 76f, delegate { if (_synced && Store.IsHost) HostEnd(); else CloseUI(true); });
+                RightButton("SKIP >", 86f, Next);
             }
             else
             {
                 // Shows the vote tally once the host has sent one. The button is disabled after
                 // this viewer has voted.
-                Ce(_skipNeeded > 0 ? "SKIP (" + _skipVotes + "/" + _skipNeeded + ")" : "SKIP", 120f, VoteSkip, false, !_votedSkip);
+                RightButton(_skipNeeded > 0 ? "SKIP (" + _skipVotes + "/" + _skipNeeded + ")" : "SKIP", 120f, VoteSkip, false, !_votedSkip);
             }
             // The save button appears only on crew clips. Once a clip is saved, the button is
             // disabled and reads SAVED.
             if (cur != null && !cur.Mine && curCrew != null)
             {
                 if (curCrew.Saved)
-                    Ce("SAVED", 84f, delegate { }, false, false);
+                    RightButton("SAVED", 84f, delegate { }, false, false);
                 else
-                    Ce("SAVE CLIP", 112f, SaveCurrentClip, true);
+                    RightButton("SAVE CLIP", 112f, SaveCurrentClip, true);
             }
             if (_hints != null)
                 _hints.text = mayControl
@@ -1517,7 +1516,7 @@ namespace LannoDor
 
             // Captures rx, so each call moves the next button further left by its width plus the
             // gap.
-            void Ce(string label, float w, Action onClick, bool filled = false, bool enabled = true)
+            void RightButton(string label, float w, Action onClick, bool filled = false, bool enabled = true)
             {
                 rx -= w;
                 Ui.Place(Ui.MenuButton(_controlsRow, label, 13.5f, onClick, filled, enabled).Fill, rx, 0f, w, 34f);

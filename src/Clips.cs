@@ -55,7 +55,7 @@ namespace LannoDor
         // How hard each saved JPEG is squeezed.
         private const int Quality = 68;
 
-        // How many recent clips stay untouched on disk.
+        // How many recent clip sheets stay loaded in memory.
         private const int Kept = 6;
 
         // The GIF's last frame holds for this many centiseconds, so a clip doesn't snap back to
@@ -408,7 +408,7 @@ namespace LannoDor
                         for (int y = 0; y < Height; y++)
                             Buffer.BlockCopy(frames[i], y * rowBytes, data, (dstRow + y) * sheetW * 4 + gridCol * Width * 4, rowBytes);
                     }
-                    byte[] jpg = UnityEngine.ImageConversion.EncodeArrayToJPG(data, UnityEngine.Experimental.Rendering.GraphicsFormat.R8G8B8A8_SRGB, (uint)sheetW, (uint)sheetH, 0, (int)Quality);
+                    byte[] jpg = UnityEngine.ImageConversion.EncodeArrayToJPG(data, UnityEngine.Experimental.Rendering.GraphicsFormat.R8G8B8A8_SRGB, (uint)sheetW, (uint)sheetH, 0, Quality);
                     // Sheets past 210 KB are squeezed harder, first to 54, then to 44.
                     if (jpg.Length > 215_040) jpg = UnityEngine.ImageConversion.EncodeArrayToJPG(data, UnityEngine.Experimental.Rendering.GraphicsFormat.R8G8B8A8_SRGB, (uint)sheetW, (uint)sheetH, 0, 54);
                     if (jpg.Length > 215_040) jpg = UnityEngine.ImageConversion.EncodeArrayToJPG(data, UnityEngine.Experimental.Rendering.GraphicsFormat.R8G8B8A8_SRGB, (uint)sheetW, (uint)sheetH, 0, 44);
@@ -604,12 +604,11 @@ namespace LannoDor
             {
                 // The file is read first, so a read that throws leaves no texture behind.
                 byte[] bytes = File.ReadAllBytes(path);
-                var tx = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = clip.Clip, hideFlags = HideFlags.HideAndDontSave };
-                cached = tx;
+                cached = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = clip.Clip, hideFlags = HideFlags.HideAndDontSave };
                 // LoadImage resizes the 2 x 2 placeholder to the file's own size.
                 if (!UnityEngine.ImageConversion.LoadImage(cached, bytes)) { UnityEngine.Object.Destroy(cached); return null; }
                 Forget(clip.Clip);
-                while (Loaded.Count >= 6) Forget(Loaded.Keys.First());
+                while (Loaded.Count >= Kept) Forget(Loaded.Keys.First());
                 Loaded[clip.Clip] = cached;
                 return cached;
             }

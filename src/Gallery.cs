@@ -1404,8 +1404,7 @@ namespace LannoDor
                 string copyPath = gifPath ?? (string.IsNullOrEmpty(own.File) ? null : System.IO.Path.Combine(Photo.Folder, own.File));
                 if (copyPath != null)
                 {
-                    var capturedPath = copyPath;
-                    Ui.Place(Ui.MenuButton(sideRT, gifPath != null ? "COPY GIF PATH" : "COPY PHOTO PATH", 13.5f, () => { _confirmDelete = null; GUIUtility.systemCopyBuffer = capturedPath; _note = "COPIED! PASTE IN DISCORD OR EXPLORER"; Rebuild(); }, false, true).Fill, pad, sy, sw, 36f);
+                    Ui.Place(Ui.MenuButton(sideRT, gifPath != null ? "COPY GIF PATH" : "COPY PHOTO PATH", 13.5f, () => { _confirmDelete = null; GUIUtility.systemCopyBuffer = copyPath; _note = "COPIED! PASTE IN DISCORD OR EXPLORER"; Rebuild(); }, false, true).Fill, pad, sy, sw, 36f);
                     sy += 44f;
                 }
 
@@ -1452,7 +1451,7 @@ namespace LannoDor
                     if (confirm)
                     {
                         string id = arc.Id;
-                        ClipButton del = Ui.MenuButton(sideRT, "CONFIRM DELETE", 13f, () => { var doomedId = id; _selected = null; _confirmDelete = null; _note = null; ClipAudio.Stop(); ServerArchive.HostDelete(doomedId); }, true, true);
+                        ClipButton del = Ui.MenuButton(sideRT, "CONFIRM DELETE", 13f, () => { _selected = null; _confirmDelete = null; _note = null; ClipAudio.Stop(); ServerArchive.HostDelete(id); }, true, true);
                         del.Normal = Color.Lerp(Ui.Window, Ui.Warn, 0.85f); del.Hover = Ui.Warn; del.FrameNormal = del.FrameHover = Ui.Warn; del.Apply(false);
                         Ui.Place(del.Fill, pad, sy, sw - 98f, 36f);
                         Ui.Place(Ui.MenuButton(sideRT, "CANCEL", 13f, () => { _confirmDelete = null; _note = null; Rebuild(); }, false, true).Fill, pad + sw - 90f, sy, 90f, 36f);

@@ -107,8 +107,8 @@ namespace LannoDor
                                 Clock = SimpleJson.Str(dict, "Clock", ""),
                                 Day = SimpleJson.Int(dict, "Day", 0),
                                 Frames = SimpleJson.Int(dict, "Frames", 0),
-                                Columns = SimpleJson.Int(dict, "Columns", 8),
-                                Fps = SimpleJson.Int(dict, "Fps", 10),
+                                Columns = SimpleJson.Int(dict, "Columns", Clips.Columns),
+                                Fps = SimpleJson.Int(dict, "Fps", Clips.Fps),
                                 HasAudio = SimpleJson.Bool(dict, "HasAudio", false) && File.Exists(Path.Combine(_hostFolder, id + ".bca")),
                                 SavedAt = SimpleJson.Str(dict, "SavedAt", "")
                             });
@@ -402,8 +402,8 @@ namespace LannoDor
             if (sheet.Length < 4 || sheet.Length > 250880 || sheet[0] != 0xFF || sheet[1] != 0xD8) return;
             if (aud != null && (aud.Length < 17 || aud.Length > 196608)) aud = null;
             int frames = Mathf.Clamp(SimpleJson.Int(root, "Frames", 10), 2, 96);
-            int cols = Mathf.Clamp(SimpleJson.Int(root, "Columns", 8), 1, 16);
-            int fps = Mathf.Clamp(SimpleJson.Int(root, "Fps", 10), 1, 30);
+            int cols = Mathf.Clamp(SimpleJson.Int(root, "Columns", Clips.Columns), 1, 16);
+            int fps = Mathf.Clamp(SimpleJson.Int(root, "Fps", Clips.Fps), 1, 30);
             HostStore(author,
                 Clean(SimpleJson.Str(root, "Why", ""), 32),
                 Clean(SimpleJson.Str(root, "Moon", ""), 24),
@@ -579,8 +579,8 @@ namespace LannoDor
                     Clock = SimpleJson.Str(dict, "Clock", ""),
                     Day = SimpleJson.Int(dict, "Day", 0),
                     Frames = SimpleJson.Int(dict, "Frames", 0),
-                    Columns = SimpleJson.Int(dict, "Columns", 8),
-                    Fps = SimpleJson.Int(dict, "Fps", 10),
+                    Columns = SimpleJson.Int(dict, "Columns", Clips.Columns),
+                    Fps = SimpleJson.Int(dict, "Fps", Clips.Fps),
                     HasAudio = SimpleJson.Bool(dict, "HasAudio", false),
                     SavedAt = SimpleJson.Str(dict, "SavedAt", "")
                 });

@@ -748,10 +748,6 @@ namespace LannoDor
 
             // Disk writes off the main thread. Load paths fall back to pending bytes while
             // the files are still landing.
-            var jpgCopy = jpg;
-            // The worker below captures these local copies rather than the method parameters.
-            var clipCopy = clip;
-            var audioCopy = audio;
             // The write runs off the main thread; the item is already in Crew before it finishes,
             // so readers must tolerate missing files.
             Task.Run(() =>
@@ -759,9 +755,9 @@ namespace LannoDor
                 try
                 {
                     Directory.CreateDirectory(folder);
-                    WriteAtomic(thumbPath, jpgCopy);
-                    if (sheetPath != null && clipCopy != null) WriteAtomic(sheetPath, clipCopy);
-                    if (audioPath != null && audioCopy != null) WriteAtomic(audioPath, audioCopy);
+                    WriteAtomic(thumbPath, jpg);
+                    if (sheetPath != null && clip != null) WriteAtomic(sheetPath, clip);
+                    if (audioPath != null && audio != null) WriteAtomic(audioPath, audio);
                     // Files are written now — release queued bytes so a full reel does not hold every sheet in RAM.
                     item.PendingThumb = null;
                     // Audio bytes are kept on the item; only the thumbnail and sheet buffers are
