@@ -463,7 +463,7 @@ namespace LannoDor
                 info.Frames = frames;
                 info.Columns = columns;
                 // Kept between 1 and 30 frames per second, the same range Play allows.
-                info.Fps = Mathf.Clamp(fps, 1, Ring);
+                info.Fps = Mathf.Clamp(fps, 1, 30);
 
                 // For example, 20 frames in 8 columns gives 3 rows, so a 1920 x 432 sheet yields
                 // 240 x 144 cells.
@@ -644,7 +644,7 @@ namespace LannoDor
             picture.texture = sheet;
             picture.enabled = true;
             var player = picture.GetComponent<ClipPlayer>() ?? picture.gameObject.AddComponent<ClipPlayer>();
-            player.Set(picture, frames, columns, Mathf.Max(1, (frames + columns - 1) / columns), Mathf.Clamp(fps, 1, Ring), loop, audioBytes);
+            player.Set(picture, frames, columns, Mathf.Max(1, (frames + columns - 1) / columns), Mathf.Clamp(fps, 1, 30), loop, audioBytes);
             return true;
         }
     }

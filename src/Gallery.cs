@@ -34,9 +34,7 @@ namespace LannoDor
         private const float WinW = 1760f, WinH = 990f, Pad = 26f;
         /// <summary>
         /// SettingRow is the vertical pitch of one settings row. ValWidth is the width of the
-        /// control block at a row's right edge and is also reused as the row pitch of the clip
-        /// grids. ArrowW is the width of a stepper arrow and also the spare height added below the
-        /// accordions.
+        /// control block at a row's right edge. ArrowW is the width of a stepper arrow.
         /// </summary>
         private const float SettingRow = 80f, ValWidth = 216f, ArrowW = 34f;
         private const float ColGap = 28f;   // horizontal gap between the two settings columns
@@ -501,7 +499,7 @@ namespace LannoDor
             string tabInfo = Settings.RecordAudio.Value
                 ? (ClipAudio.BaconAudioLinked ? "AUDIO + BACONAUDIO MIC" : ClipAudio.MicHooked ? "AUDIO + MIC ON" : "GAME AUDIO ON")
                 : "AUDIO OFF";
-            Ui.Place(Ui.Label(_headerRow, "LANNODOR  " + dot + "  v1.1.1", Pad, Ui.Main, TextAlignmentOptions.TopLeft, false, true),
+            Ui.Place(Ui.Label(_headerRow, "LANNODOR  " + dot + "  v" + Plugin.Version, 26f, Ui.Main, TextAlignmentOptions.TopLeft, false, true),
                 0f, 4f, 520f, 36f).characterSpacing = 1.6f;
 
             // Status text is right-aligned in a 580-wide box that starts 980 from the right and
@@ -639,10 +637,10 @@ namespace LannoDor
                 Tuple.Create("s_disk", "STORAGE & EXPORT  ·  DISK USAGE ONLY", storageRows)
             };
 
-            // The extra ArrowW (34) below the sections leaves room for the 20-unit footer. With
+            // The extra 34 below the sections leaves room for the 20-unit footer. With
             // the default accordions, open capture is 312, closed audio is 54, open triggers is
             // 472 and viewer and storage are 54 each, so 946 + 34 = 980.
-            float totalH = MeasureAccordion(sections) + ArrowW;
+            float totalH = MeasureAccordion(sections) + 34f;
             _settingsContent = Scroller(_body, 0f, 0f, W, H, totalH);
 
             // Rendering must add the same heights MeasureAccordion counted, or the footer and the
@@ -707,7 +705,7 @@ namespace LannoDor
 
             // With both sections open, reel has 8 rows, 44 + (4*80 + 18) + 10 = 392, and archive
             // has 4 rows, 44 + (2*80 + 18) + 10 = 232, so 624 + 34 = 658.
-            float totalH = MeasureAccordion(sections) + ArrowW;
+            float totalH = MeasureAccordion(sections) + 34f;
             _settingsContent = Scroller(_body, 0f, 58f, W, H - 58f, totalH);
 
             float endY = RenderAccordionSections(sections, 0f, W, col);
@@ -1037,8 +1035,8 @@ namespace LannoDor
             bool fromHost = crew.Count > 0 && _page == 0;
             // The crew block is a 30 heading plus rows*216 plus 30 for the second heading. Eight
             // crew clips in 6 columns take 2 rows, so 30 + 432 + 30 = 492.
-            float crewBlock = fromHost ? 30f + Rows(crew.Count) * ValWidth + 30f : 0f;
-            float contentH = crewBlock + Rows(shownLocal.Count) * ValWidth + 16f;
+            float crewBlock = fromHost ? 30f + Rows(crew.Count) * 216f + 30f : 0f;
+            float contentH = crewBlock + Rows(shownLocal.Count) * 216f + 16f;
 
             RectTransform content = Scroller(_body, 0f, 36f, W, H - 36f, contentH);
             float y = 0f;
@@ -1049,20 +1047,20 @@ namespace LannoDor
                 for (int i = 0; i < crew.Count; i++)
                 {
                     CrewClip cc = crew[i];
-                    float cx = (i % cols) * cell, cy = y + (i / cols) * ValWidth;
+                    float cx = (i % cols) * cell, cy = y + (i / cols) * 216f;
                     // The audio badge shows when the share has an audio path or at least 17 audio
                     // bytes, the same byte test the viewer uses.
                     RectTransform f = Thumb(content, cc.Picture, cx, cy, cell - 14, 162f, cc.Name + " " + dotS + " " + cc.Caption, cc.Why, cc.HasSheet, !string.IsNullOrEmpty(cc.AudioPath) || (cc.AudioBytes != null && cc.AudioBytes.Length >= 17));
                     Click(f, cc);
                 }
-                y += Rows(crew.Count) * ValWidth;
+                y += Rows(crew.Count) * 216f;
                 Ui.Place(Ui.Label(content, "YOUR SAVED CLIPS", 14f, Ui.Main, TextAlignmentOptions.TopLeft, false, true), 0f, y + 4f, W, 20f).characterSpacing = 1.6f;
                 y += 30f;
             }
             for (int i = 0; i < shownLocal.Count; i++)
             {
                 ClipRecord cr = shownLocal[i];
-                float cx = (i % cols) * cell, cy = y + (i / cols) * ValWidth;
+                float cx = (i % cols) * cell, cy = y + (i / cols) * 216f;
                 // The caption reads like D3 · clock · moon, and the clock or moon part is left out
                 // when it is an empty string.
                 string cap = string.Format("D{0}{1}{2}", cr.Day, cr.Clock != "" ? " " + dotS + " " + cr.Clock : "", cr.Moon != "" ? " " + dotS + " " + cr.Moon : "");
@@ -1104,12 +1102,12 @@ namespace LannoDor
 
             int cell = 284, cols = Mathf.Max(1, Mathf.FloorToInt((W + 14f) / cell));
             int rows = (shown.Count + cols - 1) / cols;
-            RectTransform content = Scroller(_body, 0f, 36f, W, H - 36f, rows * ValWidth + 16f);
+            RectTransform content = Scroller(_body, 0f, 36f, W, H - 36f, rows * 216f + 16f);
 
             for (int i = 0; i < shown.Count; i++)
             {
                 ArchiveEntry ae = shown[i];
-                float cx = (i % cols) * cell, cy = (i / cols) * ValWidth;
+                float cx = (i % cols) * cell, cy = (i / cols) * 216f;
                 // EnsureThumb is asked for each card on every build. A null texture shows LOADING
                 // on the card.
                 Texture2D tex = ServerArchive.EnsureThumb(ae);

@@ -340,11 +340,11 @@ internal static class Photo
             Remember(file, picture);
 
             // The caption is the name and the reason joined by a dot. A 60-character caption is
-            // cut to its first 48 characters, the same number as the cache size.
+            // cut to its first 48 characters.
             string why = !string.IsNullOrEmpty(crew.Name) ? $"{crew.Name} · {crew.Why}" : crew.Why ?? "";
-            if (why.Length > Cached)
+            if (why.Length > 48)
             {
-                why = why.Substring(0, Cached);
+                why = why.Substring(0, 48);
             }
 
             ClipRecord entry = new ClipRecord
