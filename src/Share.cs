@@ -25,8 +25,8 @@ namespace LannoDor
     /// carries its thumbnail, its action-window contact sheet and, when allowed, its reel audio
     /// as a compressed BCA chunk.
     ///
-    /// Bytes travel `__Bacon` / BCB0, host-relayed. Legacy `__BaconShare` JSON is still
-    /// decoded if an old client contacts the host.
+    /// Bytes travel as BCB chunks on the share channel, host-relayed. The older Base64 JSON on
+    /// the LannoDor.Share message is still decoded if an old client contacts the host.
     /// </summary>
     internal static class Share
     {
@@ -559,7 +559,7 @@ namespace LannoDor
             catch { return null; }
         }
 
-        /// <summary>HOST: <c>__Bacon</c> binary daily/manual ingest.</summary>
+        /// <summary>HOST: BCB binary daily/manual ingest.</summary>
         internal static void OnHostBin(ulong sender, byte[] data)
         {
             // Any malformed packet or unknown sender ends processing here without a relay or a log
@@ -591,9 +591,9 @@ namespace LannoDor
             shared.Slot = (int)from.playerClientId;
             // Re-serialized so receivers get the cleaned strings, the stamped identity and only
             // the parts that survived validation.
-            var out2 = SerializeBin(shared, jpg, clip, audio);
-            Plugin.Log.LogInfo($"Share: {shared.Name} shared binary clip ({out2.Length / 1024} KB total{(clip != null ? $", {shared.Frames}f@{shared.Fps}fps" : "")}{(audio != null ? $", audio {audio.Length / 1024} KB" : "")})");
-            Net.RelayShareBin(out2, sender);
+            var relayed = SerializeBin(shared, jpg, clip, audio);
+            Plugin.Log.LogInfo($"Share: {shared.Name} shared binary clip ({relayed.Length / 1024} KB total{(clip != null ? $", {shared.Frames}f@{shared.Fps}fps" : "")}{(audio != null ? $", audio {audio.Length / 1024} KB" : "")})");
+            Net.RelayShareBin(relayed, sender);
             // The host keeps crewmates' clips in its own list but never its own, and only with its
             // crew-clips setting on, like ReceiveBin.
             if (sender != NetworkManager.ServerClientId && Settings.CrewClips.Value) ReceiveParsed(shared, jpg, clip, audio);
